@@ -219,7 +219,7 @@ internal sealed class VirtFusionCreateOperations
         // The rename comes before the build because the name is what lets a later call find this
         // server by the name match above. A server left unnamed can only be found again by
         // AdoptAsync.
-        VirtFusionResult<Unit> renamed = await api.RenameServerAsync(serverId, context.Name, ct);
+        VirtFusionResult renamed = await api.RenameServerAsync(serverId, context.Name, ct);
         if (renamed.Failure is VirtFusionFailure renameFailure)
         {
             // Rejected rename means the Control Server refused the name, so it is reported as

@@ -16,6 +16,9 @@ internal sealed record VirtFusionCall(
     IReadOnlyList<KeyValuePair<string, string>> Query,
     string? Body)
 {
+    public static VirtFusionCall Get(string operation, string path)
+        => new(HttpMethod.Get, operation, path, [], null);
+
     public static VirtFusionCall Get(string operation, string path, IReadOnlyList<KeyValuePair<string, string>> query)
         => new(HttpMethod.Get, operation, path, query, null);
 
