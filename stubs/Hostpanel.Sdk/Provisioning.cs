@@ -4,11 +4,7 @@ using Hostpanel.Sdk.Plugins.Enums;
 namespace Hostpanel.Sdk.Plugins.Provisioning;
 
 /// <summary>The remote server a service lives on, as the panel owner entered it.</summary>
-public sealed record PanelServerConnection(string? Host, int? Port, bool Secure, string? ApiToken)
-{
-    /// <summary>Never prints the token.</summary>
-    public override string ToString() => $"PanelServerConnection {{ Host = {Host}, Port = {Port}, Secure = {Secure} }}";
-}
+public sealed record PanelServerConnection(string? Host, int? Port, bool Secure, string? ApiToken);
 
 /// <summary>The panel's service and what the plug-in stored for it after it was created.</summary>
 public sealed record PanelService(int ServiceId, string? ProvisioningRef);

@@ -15,7 +15,7 @@ namespace Renrelia.Hostpanel.Plugins.VirtFusion.Tests;
 /// </summary>
 internal sealed class FakeVirtFusion : HttpMessageHandler
 {
-    public const string Base = "https://vf.example.test/api/v1/";
+    public const string Base = "https://vf.example.test:8443/api/v1/";
 
     private readonly Dictionary<string, Queue<Func<HttpRequestMessage, CancellationToken, Task<HttpResponseMessage>>>> _answers = [];
 
@@ -59,7 +59,7 @@ internal static class Panel
 {
     public const string Errors = """{"errors":["refused"]}""";
 
-    public static readonly PanelServerConnection Connection = new("vf.example.test", null, true, "secret");
+    public static readonly PanelServerConnection Connection = new("vf.example.test", 8443, true, "secret");
 
     public static VirtFusionProvisioningProvider Provider(FakeVirtFusion fake, TimeProvider? time = null) =>
         new(new ConfigurationBuilder().Build(), NullLogger<VirtFusionProvisioningProvider>.Instance, new Transport(fake), time ?? TimeProvider.System);

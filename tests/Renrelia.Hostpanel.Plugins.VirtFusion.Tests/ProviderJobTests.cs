@@ -138,7 +138,7 @@ public sealed class ProviderJobTests
 
         var result = await Provider(_fake).CreateConsoleSessionAsync(Account(), default);
 
-        Assert.Equal(new VirtualServerConsole("https://vf.example.test/token-login/abc", new DateTimeOffset(2026, 12, 15, 10, 0, 0, TimeSpan.Zero)), result.Value);
+        Assert.Equal(new VirtualServerConsole("https://vf.example.test:8443/token-login/abc", new DateTimeOffset(2026, 12, 15, 10, 0, 0, TimeSpan.Zero)), result.Value);
         Assert.Contains("POST users/hostpanel-c42/serverAuthenticationTokens/12?relStr=true", _fake.Calls);
     }
 

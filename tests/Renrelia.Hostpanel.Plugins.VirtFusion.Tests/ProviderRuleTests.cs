@@ -148,7 +148,7 @@ public sealed class ProviderRuleTests
             .On("GET servers/12", (request, _) =>
             {
                 var answer = FakeVirtFusion.Answer(request, 200, Data(Server()));
-                answer.RequestMessage = new HttpRequestMessage(HttpMethod.Get, "https://elsewhere.example.test/api/v1/servers/12");
+                answer.RequestMessage = new HttpRequestMessage(HttpMethod.Get, "https://vf.example.test/api/v1/servers/12");
                 return Task.FromResult(answer);
             })
             .On("GET servers/12", 302, "");
