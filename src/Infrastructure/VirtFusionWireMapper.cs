@@ -58,13 +58,14 @@ internal static class VirtFusionWireMapper
     public static VirtFusionTraffic ToTraffic(VirtFusionTrafficWire traffic) =>
         new(traffic.Settings?.BytesPerGb is > 0 and long bytesPerGb ? bytesPerGb : VirtFusionTraffic.DefaultBytesPerGb,
             (traffic.Monthly ?? [])
-                .Where(period => ReadTime(period.Start) is not null && ReadTime(period.End) is not null)
-                .Select(period => new VirtFusionTrafficPeriod(
-                    ReadTime(period.Start)!.Value,
-                    ReadTime(period.End)!.Value,
-                    period.Total ?? 0,
-                    period.Limit ?? 0,
-                    period.Blocks ?? 0))
+                .Select(period => (Period: period, Start: ReadTime(period.Start), End: ReadTime(period.End)))
+                .Where(read => read.Start is not null && read.End is not null)
+                .Select(read => new VirtFusionTrafficPeriod(
+                    read.Start!.Value,
+                    read.End!.Value,
+                    read.Period.Total ?? 0,
+                    read.Period.Limit ?? 0,
+                    read.Period.Blocks ?? 0))
                 .ToList());
 
     public static VirtFusionUser ToUser(VirtFusionUserWire user, string operation) =>
