@@ -136,10 +136,10 @@ internal sealed class VirtFusionLifecycleOperations
 
         switch (result.Failure)
         {
-            // A Locked answer to the change call is reported as suspension, not as a Locked
-            // refusal or a busy error.
+            // A Locked answer to the change call (Do Not Disturb mode on) is a Locked refusal, as
+            // for termination; the server is not suspended.
             case VirtFusionFailure.Locked:
-                return VirtFusionServerAccess.Suspended();
+                return PanelActionResult.Refused(PanelRefusalReason.Locked);
             case null:
                 _logger.LogInformation(
                     "VirtFusion server {ServerId} of service {ServiceId} moved to package {PackageId}.",

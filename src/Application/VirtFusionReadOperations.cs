@@ -282,12 +282,19 @@ internal sealed class VirtFusionReadOperations
                         : HostPanelEnums.PanelConnectionOutcome.Unreachable);
             }
 
-            VirtFusionDomain.VirtFusionResult<VirtFusionDomain.VirtFusionPage<VirtFusionDomain.VirtFusionServerSummary>> listed =
-                await api.ListServersAsync(1, ct);
+            VirtFusionDomain.VirtFusionResult<VirtFusionDomain.VirtFusionPage<VirtFusionDomain.VirtFusionServerSummary>>? listed = null;
+            try
+            {
+                listed = await api.ListServersAsync(1, ct);
+            }
+            catch (Domain.Exceptions.VirtFusionApiException)
+            {
+                // A listing that throws is a failed listing too.
+            }
             // Total is preferred. Without it the first page's item count stands in: 25 items and
             // no total give 25, which can fall short of all servers. A failed listing leaves the
             // count null, and the test still passes.
-            int? accountCount = listed.Failure is null
+            int? accountCount = listed is { Failure: null }
                 ? listed.Value!.Total ?? listed.Value.Items.Count
                 : null;
             return HostPanelProvisioning.PanelConnectionTestResult.Connected(null, accountCount);
