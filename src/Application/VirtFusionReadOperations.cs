@@ -285,7 +285,7 @@ internal sealed class VirtFusionReadOperations
             VirtFusionDomain.VirtFusionResult<VirtFusionDomain.VirtFusionPage<VirtFusionDomain.VirtFusionServerSummary>>? listed = null;
             try
             {
-                listed = await api.ListServersAsync(1, ct);
+                listed = await api.ListServersAsync(VirtFusionDomain.VirtFusionPaging.FirstPage, ct);
             }
             catch (Domain.Exceptions.VirtFusionApiException)
             {

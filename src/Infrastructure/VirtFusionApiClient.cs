@@ -293,7 +293,7 @@ internal sealed class VirtFusionApiClient : IVirtFusionApi
     private static IReadOnlyList<KeyValuePair<string, string>> PageQuery(int page) =>
         new[]
         {
-            Pair("results", 200.ToString(CultureInfo.InvariantCulture)),
+            Pair("results", VirtFusionPaging.PageSize.ToString(CultureInfo.InvariantCulture)),
             Pair("page", page.ToString(CultureInfo.InvariantCulture)),
         };
 
@@ -326,7 +326,7 @@ internal sealed class VirtFusionApiClient : IVirtFusionApi
     {
         var items = new List<TItem>();
         // Counting starts at 1, matching the page numbers sent in PageQuery.
-        for (int page = 1; page <= 50; page++)
+        for (int page = VirtFusionPaging.FirstPage; page <= VirtFusionPaging.MaxPages; page++)
         {
             // The caller's filter pairs come first and the paging pairs after them. A new query
             // list is built for each page, so the filter list is never changed.
