@@ -1,4 +1,5 @@
 using Hostpanel.Sdk.Plugins.Enums;
+using Hostpanel.Sdk.Plugins.Provisioning;
 using Hostpanel.Sdk.Plugins.Results;
 using Hostpanel.Sdk.Plugins.VirtualServers;
 using Renrelia.Hostpanel.Plugins.VirtFusion.Application.Interfaces;
@@ -405,7 +406,7 @@ internal sealed class VirtFusionCreateOperations
         CancellationToken ct
     )
     {
-        global::Hostpanel.Sdk.Plugins.Provisioning.PanelClientRef client = context.Client;
+        PanelClientRef client = context.Client;
         // VirtFusion needs an email to create a user, so a client without one cannot get an
         // account.
         if (string.IsNullOrWhiteSpace(client.Email))

@@ -207,7 +207,7 @@ public sealed class VirtFusionProvisioningProvider : ProvisioningProviderBase,
 
         // A fresh client and API wrapper are built on every call and never cached, so one server's
         // endpoint or credentials cannot leak into another server's request.
-        System.Net.Http.HttpClient client = _transport.CreateClient(server);
+        HttpClient client = _transport.CreateClient(server);
         // The API client shares the same TimeProvider as the read operations, so the internal test
         // constructor pins every clock-dependent step to one source.
         return run(new VirtFusionApiClient(client, endpoint, _time, Logger, VirtFusionLimits.Default));

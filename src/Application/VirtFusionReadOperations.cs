@@ -1,13 +1,12 @@
 using Renrelia.Hostpanel.Plugins.VirtFusion.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.VirtFusion.Domain;
 using Renrelia.Hostpanel.Plugins.VirtFusion.Domain.Enums;
+using Renrelia.Hostpanel.Plugins.VirtFusion.Domain.Exceptions;
 using Microsoft.Extensions.Logging;
-using HostPanelDomain = Hostpanel.Sdk.Plugins;
-using HostPanelEnums = Hostpanel.Sdk.Plugins.Enums;
-using HostPanelProvisioning = Hostpanel.Sdk.Plugins.Provisioning;
-using HostPanelResults = Hostpanel.Sdk.Plugins.Results;
-using VirtFusionDomain = Renrelia.Hostpanel.Plugins.VirtFusion.Domain;
-using VirtFusionEnums = Renrelia.Hostpanel.Plugins.VirtFusion.Domain.Enums;
+using Hostpanel.Sdk.Plugins.Enums;
+using Hostpanel.Sdk.Plugins.Provisioning;
+using Hostpanel.Sdk.Plugins.Results;
+using Hostpanel.Sdk.Plugins.VirtualServers;
 
 namespace Renrelia.Hostpanel.Plugins.VirtFusion.Application;
 
@@ -35,26 +34,26 @@ internal sealed class VirtFusionReadOperations
     /// its traffic in the current period against its allowance in bytes, and its configured memory
     /// and storage. No CPU figure is reported.
     /// </summary>
-    public async Task<HostPanelResults.ValueResult<HostPanelDomain.VirtualServers.VirtualServerUsage, HostPanelEnums.PanelRefusalReason>>
-        UsageAsync(IVirtFusionApi api, HostPanelProvisioning.PanelService service, CancellationToken ct)
+    public async Task<ValueResult<VirtualServerUsage, PanelRefusalReason>>
+        UsageAsync(IVirtFusionApi api, PanelService service, CancellationToken ct)
     {
         // A load failure of NotFound stays NotFound; any other failure becomes a refusal through
         // the shared mapping.
-        VirtFusionDomain.VirtFusionResult<VirtFusionDomain.VirtFusionServer> load =
+        VirtFusionResult<VirtFusionServer> load =
             await VirtFusionServerAccess.LoadAsync(api, service, ct);
         if (load.Failure is { } loadFailure)
         {
-            return VirtFusionServerAccess.ValueFor<HostPanelDomain.VirtualServers.VirtualServerUsage>(loadFailure);
+            return VirtFusionServerAccess.ValueFor<VirtualServerUsage>(loadFailure);
         }
 
         // A result without a failure carries a value, which the null-forgiving reads here and
         // below rely on.
-        VirtFusionDomain.VirtFusionServer server = load.Value!;
-        VirtFusionDomain.VirtFusionResult<VirtFusionDomain.VirtFusionTraffic> traffic =
+        VirtFusionServer server = load.Value!;
+        VirtFusionResult<VirtFusionTraffic> traffic =
             await api.GetTrafficAsync(server.Id, ct);
         if (traffic.Failure is { } trafficFailure)
         {
-            return VirtFusionServerAccess.ValueFor<HostPanelDomain.VirtualServers.VirtualServerUsage>(trafficFailure);
+            return VirtFusionServerAccess.ValueFor<VirtualServerUsage>(trafficFailure);
         }
 
         // Read once: the same instant picks the traffic period and stamps the usage, so the two
@@ -62,16 +61,15 @@ internal sealed class VirtFusionReadOperations
         DateTimeOffset now = _time.GetUtcNow();
         // When no period covers now, both the traffic total and the allowance come out null, not
         // zero.
-        VirtFusionDomain.VirtFusionTrafficPeriod? period = traffic.Value!.CurrentAt(now);
+        VirtFusionTrafficPeriod? period = traffic.Value!.CurrentAt(now);
         // Suspension wins over a pending build. A built server that is not suspended reports no
         // power state at all.
-        HostPanelEnums.VirtualServerPowerState? power = server.Suspended
-            ? HostPanelEnums.VirtualServerPowerState.Suspended
-            : server.IsAwaitingBuild ? HostPanelEnums.VirtualServerPowerState.Creating : null;
+        VirtualServerPowerState? power = server.Suspended
+            ? VirtualServerPowerState.Suspended
+            : server.IsAwaitingBuild ? VirtualServerPowerState.Creating : null;
 
         // The three null arguments are figures this plugin leaves unreported.
-        return HostPanelResults.ValueResult<HostPanelDomain.VirtualServers.VirtualServerUsage,
-            HostPanelEnums.PanelRefusalReason>.Done(new HostPanelDomain.VirtualServers.VirtualServerUsage(
+        return ValueResult<VirtualServerUsage, PanelRefusalReason>.Done(new VirtualServerUsage(
             power,
             null,
             null,
@@ -88,35 +86,33 @@ internal sealed class VirtFusionReadOperations
     /// relation string of this plugin that the server's owner carries. A suspended server is
     /// refused, and so is one whose owner carries no relation string of this plugin.
     /// </summary>
-    public async Task<HostPanelResults.ValueResult<HostPanelDomain.VirtualServers.VirtualServerConsole, HostPanelEnums.PanelRefusalReason>>
-        ConsoleAsync(IVirtFusionApi api, HostPanelProvisioning.PanelService service, CancellationToken ct)
+    public async Task<ValueResult<VirtualServerConsole, PanelRefusalReason>>
+        ConsoleAsync(IVirtFusionApi api, PanelService service, CancellationToken ct)
     {
-        VirtFusionDomain.VirtFusionResult<VirtFusionDomain.VirtFusionServer> load =
+        VirtFusionResult<VirtFusionServer> load =
             await VirtFusionServerAccess.LoadAsync(api, service, ct);
         if (load.Failure is { } loadFailure)
         {
-            return VirtFusionServerAccess.ValueFor<HostPanelDomain.VirtualServers.VirtualServerConsole>(loadFailure);
+            return VirtFusionServerAccess.ValueFor<VirtualServerConsole>(loadFailure);
         }
 
-        VirtFusionDomain.VirtFusionServer server = load.Value!;
+        VirtFusionServer server = load.Value!;
         // Checked before the owner lookup, so a suspended server is refused as inactive without
         // further calls.
         if (server.Suspended)
         {
-            return VirtFusionServerAccess.Suspended<HostPanelDomain.VirtualServers.VirtualServerConsole>();
+            return VirtFusionServerAccess.Suspended<VirtualServerConsole>();
         }
 
-        VirtFusionDomain.VirtFusionResult<VirtFusionDomain.VirtFusionUser> owner =
+        VirtFusionResult<VirtFusionUser> owner =
             await api.GetUserAsync(server.OwnerId, ct);
         if (owner.Failure is { } ownerFailure)
         {
             // A missing owner is an invalid request, not NotFound. The server itself was found, so
             // the service is not missing.
-            return ownerFailure == VirtFusionEnums.VirtFusionFailure.NotFound
-                ? HostPanelResults.ValueResult<HostPanelDomain.VirtualServers.VirtualServerConsole,
-                    HostPanelEnums.PanelRefusalReason>.Refused(HostPanelEnums.PanelRefusalReason.InvalidRequest)
-                : HostPanelResults.ValueResult<HostPanelDomain.VirtualServers.VirtualServerConsole,
-                    HostPanelEnums.PanelRefusalReason>.Refused(VirtFusionErrors.ToRefusal(ownerFailure));
+            return ownerFailure == VirtFusionFailure.NotFound
+                ? ValueResult<VirtualServerConsole, PanelRefusalReason>.Refused(PanelRefusalReason.InvalidRequest)
+                : ValueResult<VirtualServerConsole, PanelRefusalReason>.Refused(VirtFusionErrors.ToRefusal(ownerFailure));
         }
 
         // Null when none of the owner's relation strings belongs to this plugin. Without one, no
@@ -130,11 +126,10 @@ internal sealed class VirtFusionReadOperations
                 "VirtFusion console for service {ServiceId} refused: the owner of server {ServerId} has no relation string of this plugin.",
                 service.ServiceId,
                 server.Id);
-            return HostPanelResults.ValueResult<HostPanelDomain.VirtualServers.VirtualServerConsole,
-                HostPanelEnums.PanelRefusalReason>.Refused(HostPanelEnums.PanelRefusalReason.InvalidRequest);
+            return ValueResult<VirtualServerConsole, PanelRefusalReason>.Refused(PanelRefusalReason.InvalidRequest);
         }
 
-        VirtFusionDomain.VirtFusionResult<VirtFusionDomain.VirtFusionConsoleLink> link =
+        VirtFusionResult<VirtFusionConsoleLink> link =
             await api.CreateLoginLinkAsync(relationString, server.Id, ct);
         if (link.Failure is { } linkFailure)
         {
@@ -143,63 +138,55 @@ internal sealed class VirtFusionReadOperations
             // failure goes through the shared mapping.
             switch (linkFailure)
             {
-                case VirtFusionEnums.VirtFusionFailure.NotFound:
-                    return HostPanelResults.ValueResult<HostPanelDomain.VirtualServers.VirtualServerConsole,
-                        HostPanelEnums.PanelRefusalReason>.Refused(HostPanelEnums.PanelRefusalReason.InvalidRequest);
-                case VirtFusionEnums.VirtFusionFailure.Rejected:
-                    return HostPanelResults.ValueResult<HostPanelDomain.VirtualServers.VirtualServerConsole,
-                        HostPanelEnums.PanelRefusalReason>.NotSupported();
+                case VirtFusionFailure.NotFound:
+                    return ValueResult<VirtualServerConsole, PanelRefusalReason>.Refused(PanelRefusalReason.InvalidRequest);
+                case VirtFusionFailure.Rejected:
+                    return ValueResult<VirtualServerConsole, PanelRefusalReason>.NotSupported();
                 default:
-                    return HostPanelResults.ValueResult<HostPanelDomain.VirtualServers.VirtualServerConsole,
-                        HostPanelEnums.PanelRefusalReason>.Refused(VirtFusionErrors.ToRefusal(linkFailure));
+                    return ValueResult<VirtualServerConsole, PanelRefusalReason>.Refused(VirtFusionErrors.ToRefusal(linkFailure));
             }
         }
 
-        return HostPanelResults.ValueResult<HostPanelDomain.VirtualServers.VirtualServerConsole,
-            HostPanelEnums.PanelRefusalReason>.Done(new HostPanelDomain.VirtualServers.VirtualServerConsole(
+        return ValueResult<VirtualServerConsole, PanelRefusalReason>.Done(new VirtualServerConsole(
             link.Value!.Address.AbsoluteUri, link.Value.ExpiresAt));
     }
 
     /// <summary>The operating systems there are to build a server from, one per template.</summary>
-    public async Task<HostPanelResults.ValueResult<IReadOnlyList<HostPanelDomain.VirtualServers.VirtualServerImage>, HostPanelEnums.PanelRefusalReason>>
+    public async Task<ValueResult<IReadOnlyList<VirtualServerImage>, PanelRefusalReason>>
         ListImagesAsync(IVirtFusionApi api, CancellationToken ct)
     {
-        VirtFusionDomain.VirtFusionResult<IReadOnlyList<VirtFusionDomain.VirtFusionTemplate>> templates =
+        VirtFusionResult<IReadOnlyList<VirtFusionTemplate>> templates =
             await api.ListTemplatesAsync(ct);
         if (templates.Failure is { } failure)
         {
-            return HostPanelResults.ValueResult<IReadOnlyList<HostPanelDomain.VirtualServers.VirtualServerImage>,
-                HostPanelEnums.PanelRefusalReason>.Refused(VirtFusionErrors.ToRefusal(failure));
+            return ValueResult<IReadOnlyList<VirtualServerImage>, PanelRefusalReason>.Refused(VirtFusionErrors.ToRefusal(failure));
         }
 
         // Duplicates are dropped by template Id, keeping the first. Two templates that share an
         // ImageId still give two images.
-        return HostPanelResults.ValueResult<IReadOnlyList<HostPanelDomain.VirtualServers.VirtualServerImage>,
-            HostPanelEnums.PanelRefusalReason>.Done(templates.Value!
+        return ValueResult<IReadOnlyList<VirtualServerImage>, PanelRefusalReason>.Done(templates.Value!
             .DistinctBy(template => template.Id)
-            .Select(template => new HostPanelDomain.VirtualServers.VirtualServerImage(template.ImageId, template.Name))
+            .Select(template => new VirtualServerImage(template.ImageId, template.Name))
             .ToList());
     }
 
     /// <summary>The server packages there are to build one from, the enabled ones only.</summary>
-    public async Task<HostPanelResults.ValueResult<IReadOnlyList<HostPanelDomain.VirtualServers.VirtualServerPlan>, HostPanelEnums.PanelRefusalReason>>
+    public async Task<ValueResult<IReadOnlyList<VirtualServerPlan>, PanelRefusalReason>>
         ListPlansAsync(IVirtFusionApi api, CancellationToken ct)
     {
-        VirtFusionDomain.VirtFusionResult<IReadOnlyList<VirtFusionDomain.VirtFusionPackage>> packages =
+        VirtFusionResult<IReadOnlyList<VirtFusionPackage>> packages =
             await api.ListPackagesAsync(ct);
         if (packages.Failure is { } failure)
         {
-            return HostPanelResults.ValueResult<IReadOnlyList<HostPanelDomain.VirtualServers.VirtualServerPlan>,
-                HostPanelEnums.PanelRefusalReason>.Refused(VirtFusionErrors.ToRefusal(failure));
+            return ValueResult<IReadOnlyList<VirtualServerPlan>, PanelRefusalReason>.Refused(VirtFusionErrors.ToRefusal(failure));
         }
 
         // Filtering before DistinctBy means a disabled copy of an Id cannot hide an enabled copy
         // listed after it.
-        return HostPanelResults.ValueResult<IReadOnlyList<HostPanelDomain.VirtualServers.VirtualServerPlan>,
-            HostPanelEnums.PanelRefusalReason>.Done(packages.Value!
+        return ValueResult<IReadOnlyList<VirtualServerPlan>, PanelRefusalReason>.Done(packages.Value!
             .Where(package => package.Enabled)
             .DistinctBy(package => package.Id)
-            .Select(package => new HostPanelDomain.VirtualServers.VirtualServerPlan(
+            .Select(package => new VirtualServerPlan(
                 package.PlanName,
                 package.CpuCores,
                 VirtFusionSizes.MemoryBytes(package.MemoryMb),
@@ -211,63 +198,61 @@ internal sealed class VirtFusionReadOperations
     }
 
     /// <summary>The hypervisor groups there are to build a server on, the enabled ones only.</summary>
-    public async Task<HostPanelResults.ValueResult<IReadOnlyList<HostPanelDomain.VirtualServers.VirtualServerLocation>, HostPanelEnums.PanelRefusalReason>>
+    public async Task<ValueResult<IReadOnlyList<VirtualServerLocation>, PanelRefusalReason>>
         ListLocationsAsync(IVirtFusionApi api, CancellationToken ct)
     {
-        VirtFusionDomain.VirtFusionResult<IReadOnlyList<VirtFusionDomain.VirtFusionHypervisorGroup>> groups =
+        VirtFusionResult<IReadOnlyList<VirtFusionHypervisorGroup>> groups =
             await api.ListHypervisorGroupsAsync(ct);
         if (groups.Failure is { } failure)
         {
-            return HostPanelResults.ValueResult<IReadOnlyList<HostPanelDomain.VirtualServers.VirtualServerLocation>,
-                HostPanelEnums.PanelRefusalReason>.Refused(VirtFusionErrors.ToRefusal(failure));
+            return ValueResult<IReadOnlyList<VirtualServerLocation>, PanelRefusalReason>.Refused(VirtFusionErrors.ToRefusal(failure));
         }
 
         // Same order as for plans: disabled groups go first, so duplicates are judged among
         // enabled ones only.
-        return HostPanelResults.ValueResult<IReadOnlyList<HostPanelDomain.VirtualServers.VirtualServerLocation>,
-            HostPanelEnums.PanelRefusalReason>.Done(groups.Value!
+        return ValueResult<IReadOnlyList<VirtualServerLocation>, PanelRefusalReason>.Done(groups.Value!
             .Where(group => group.Enabled)
             .DistinctBy(group => group.Id)
-            .Select(group => new HostPanelDomain.VirtualServers.VirtualServerLocation(group.LocationId, group.Name))
+            .Select(group => new VirtualServerLocation(group.LocationId, group.Name))
             .ToList());
     }
 
     /// <summary>One page of the servers VirtFusion holds.</summary>
-    public async Task<HostPanelProvisioning.PanelAccountListResult> ListServersAsync(
+    public async Task<PanelAccountListResult> ListServersAsync(
         IVirtFusionApi api, string? cursor, CancellationToken ct)
     {
         // A cursor that cannot be read is refused before any call to VirtFusion.
-        if (!VirtFusionDomain.VirtFusionPaging.TryReadCursor(cursor, out int page))
+        if (!VirtFusionPaging.TryReadCursor(cursor, out int page))
         {
-            return HostPanelProvisioning.PanelAccountListResult.Refused(HostPanelEnums.PanelRefusalReason.InvalidRequest);
+            return PanelAccountListResult.Refused(PanelRefusalReason.InvalidRequest);
         }
 
-        VirtFusionDomain.VirtFusionResult<VirtFusionDomain.VirtFusionPage<VirtFusionDomain.VirtFusionServerSummary>> result =
+        VirtFusionResult<VirtFusionPage<VirtFusionServerSummary>> result =
             await api.ListServersAsync(page, ct);
         if (result.Failure is { } failure)
         {
-            return HostPanelProvisioning.PanelAccountListResult.Refused(VirtFusionErrors.ToRefusal(failure));
+            return PanelAccountListResult.Refused(VirtFusionErrors.ToRefusal(failure));
         }
 
         // Only two statuses come out, Suspended or Active. A server still awaiting its build is
         // listed as Active.
-        return HostPanelProvisioning.PanelAccountListResult.Page(
+        return PanelAccountListResult.Page(
             result.Value!.Items
-                .Select(server => new HostPanelProvisioning.PanelAccount(
+                .Select(server => new PanelAccount(
                     server.Reference,
                     server.Name,
                     server.Suspended
-                        ? HostPanelEnums.PanelAccountStatus.Suspended
-                        : HostPanelEnums.PanelAccountStatus.Active))
+                        ? PanelAccountStatus.Suspended
+                        : PanelAccountStatus.Active))
                 .ToList(),
-            VirtFusionDomain.VirtFusionPaging.NextCursor(result.Value));
+            VirtFusionPaging.NextCursor(result.Value));
     }
 
     /// <summary>
     /// Reach and credentials are judged by ConnectAsync alone. The server listing afterwards only
     /// supplies a count and never fails the test.
     /// </summary>
-    public async Task<HostPanelProvisioning.PanelConnectionTestResult> TestConnectionAsync(
+    public async Task<PanelConnectionTestResult> TestConnectionAsync(
         IVirtFusionApi api, CancellationToken ct)
     {
         try
@@ -276,18 +261,18 @@ internal sealed class VirtFusionReadOperations
             // counts as unreachable.
             if ((await api.ConnectAsync(ct)).Failure is { } failure)
             {
-                return HostPanelProvisioning.PanelConnectionTestResult.Failed(
-                    failure == VirtFusionEnums.VirtFusionFailure.AccessDenied
-                        ? HostPanelEnums.PanelConnectionOutcome.AuthenticationFailed
-                        : HostPanelEnums.PanelConnectionOutcome.Unreachable);
+                return PanelConnectionTestResult.Failed(
+                    failure == VirtFusionFailure.AccessDenied
+                        ? PanelConnectionOutcome.AuthenticationFailed
+                        : PanelConnectionOutcome.Unreachable);
             }
 
-            VirtFusionDomain.VirtFusionResult<VirtFusionDomain.VirtFusionPage<VirtFusionDomain.VirtFusionServerSummary>>? listed = null;
+            VirtFusionResult<VirtFusionPage<VirtFusionServerSummary>>? listed = null;
             try
             {
-                listed = await api.ListServersAsync(VirtFusionDomain.VirtFusionPaging.FirstPage, ct);
+                listed = await api.ListServersAsync(VirtFusionPaging.FirstPage, ct);
             }
-            catch (Domain.Exceptions.VirtFusionApiException)
+            catch (VirtFusionApiException)
             {
                 // A listing that throws is a failed listing too.
             }
@@ -297,14 +282,14 @@ internal sealed class VirtFusionReadOperations
             int? accountCount = listed is { Failure: null }
                 ? listed.Value!.Total ?? listed.Value.Items.Count
                 : null;
-            return HostPanelProvisioning.PanelConnectionTestResult.Connected(null, accountCount);
+            return PanelConnectionTestResult.Connected(null, accountCount);
         }
-        catch (Domain.Exceptions.VirtFusionApiException)
+        catch (VirtFusionApiException)
         {
             // Only VirtFusionApiException is mapped here. Cancellation and every other exception
             // propagate.
-            return HostPanelProvisioning.PanelConnectionTestResult.Failed(
-                HostPanelEnums.PanelConnectionOutcome.Unreachable);
+            return PanelConnectionTestResult.Failed(
+                PanelConnectionOutcome.Unreachable);
         }
     }
 }

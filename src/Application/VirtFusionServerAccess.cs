@@ -2,12 +2,9 @@ using Renrelia.Hostpanel.Plugins.VirtFusion.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.VirtFusion.Domain;
 using Renrelia.Hostpanel.Plugins.VirtFusion.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.VirtFusion.Domain.Exceptions;
-using HostPanelDomain = Hostpanel.Sdk.Plugins;
-using HostPanelEnums = Hostpanel.Sdk.Plugins.Enums;
-using HostPanelProvisioning = Hostpanel.Sdk.Plugins.Provisioning;
-using HostPanelResults = Hostpanel.Sdk.Plugins.Results;
-using VirtFusionDomain = Renrelia.Hostpanel.Plugins.VirtFusion.Domain;
-using VirtFusionEnums = Renrelia.Hostpanel.Plugins.VirtFusion.Domain.Enums;
+using Hostpanel.Sdk.Plugins.Enums;
+using Hostpanel.Sdk.Plugins.Provisioning;
+using Hostpanel.Sdk.Plugins.Results;
 
 namespace Renrelia.Hostpanel.Plugins.VirtFusion.Application;
 
@@ -19,50 +16,50 @@ namespace Renrelia.Hostpanel.Plugins.VirtFusion.Application;
 internal static class VirtFusionServerAccess
 {
     /// <summary>The stored server a service is set up on, read live from VirtFusion.</summary>
-    public static Task<VirtFusionDomain.VirtFusionResult<VirtFusionDomain.VirtFusionServer>> LoadAsync(
-        IVirtFusionApi api, HostPanelProvisioning.PanelService service, CancellationToken ct)
+    public static Task<VirtFusionResult<VirtFusionServer>> LoadAsync(
+        IVirtFusionApi api, PanelService service, CancellationToken ct)
     {
         // A ProvisioningRef that does not parse counts as NotFound without calling VirtFusion, so
         // callers treat it the same as a missing server.
         return VirtFusionReferences.TryParse(service.ProvisioningRef, out int id)
             ? api.GetServerAsync(id, ct)
-            : Task.FromResult(VirtFusionDomain.VirtFusionResult<VirtFusionDomain.VirtFusionServer>.Fail(
-                VirtFusionEnums.VirtFusionFailure.NotFound));
+            : Task.FromResult(VirtFusionResult<VirtFusionServer>.Fail(
+                VirtFusionFailure.NotFound));
     }
 
     /// <summary>
     /// NotFound keeps its own outcome, distinct from a refusal. Every other failure goes through
     /// the shared refusal mapping.
     /// </summary>
-    public static HostPanelProvisioning.PanelActionResult ActionFor(VirtFusionEnums.VirtFusionFailure failure)
+    public static PanelActionResult ActionFor(VirtFusionFailure failure)
     {
-        return failure == VirtFusionEnums.VirtFusionFailure.NotFound
-            ? HostPanelProvisioning.PanelActionResult.NotFound()
-            : HostPanelProvisioning.PanelActionResult.Refused(VirtFusionErrors.ToRefusal(failure));
+        return failure == VirtFusionFailure.NotFound
+            ? PanelActionResult.NotFound()
+            : PanelActionResult.Refused(VirtFusionErrors.ToRefusal(failure));
     }
 
     /// <summary>The value- bearing counterpart of <see cref="ActionFor"/>.</summary>
-    public static HostPanelResults.ValueResult<T, HostPanelEnums.PanelRefusalReason> ValueFor<T>(
-        VirtFusionEnums.VirtFusionFailure failure) where T : class
+    public static ValueResult<T, PanelRefusalReason> ValueFor<T>(
+        VirtFusionFailure failure) where T : class
     {
-        return failure == VirtFusionEnums.VirtFusionFailure.NotFound
-            ? HostPanelResults.ValueResult<T, HostPanelEnums.PanelRefusalReason>.NotFound()
-            : HostPanelResults.ValueResult<T, HostPanelEnums.PanelRefusalReason>
+        return failure == VirtFusionFailure.NotFound
+            ? ValueResult<T, PanelRefusalReason>.NotFound()
+            : ValueResult<T, PanelRefusalReason>
                 .Refused(VirtFusionErrors.ToRefusal(failure));
     }
 
     /// <summary>A suspended server refused, for an action a suspended server is not due.</summary>
-    public static HostPanelProvisioning.PanelActionResult Suspended()
+    public static PanelActionResult Suspended()
     {
         // A suspended server answers ServiceInactive in both result shapes.
-        return HostPanelProvisioning.PanelActionResult.Refused(HostPanelEnums.PanelRefusalReason.ServiceInactive);
+        return PanelActionResult.Refused(PanelRefusalReason.ServiceInactive);
     }
 
     /// <summary>The value- bearing counterpart of <see cref="Suspended"/>.</summary>
-    public static HostPanelResults.ValueResult<T, HostPanelEnums.PanelRefusalReason> Suspended<T>() where T : class
+    public static ValueResult<T, PanelRefusalReason> Suspended<T>() where T : class
     {
-        return HostPanelResults.ValueResult<T, HostPanelEnums.PanelRefusalReason>
-            .Refused(HostPanelEnums.PanelRefusalReason.ServiceInactive);
+        return ValueResult<T, PanelRefusalReason>
+            .Refused(PanelRefusalReason.ServiceInactive);
     }
 
     /// <summary>The failure for an operation refused while the server has tasks pending in its queue.</summary>
@@ -76,7 +73,7 @@ internal static class VirtFusionServerAccess
     }
 
     /// <summary>Throws while the server's build has not run at all.</summary>
-    public static void RequireBuilt(VirtFusionDomain.VirtFusionServer server)
+    public static void RequireBuilt(VirtFusionServer server)
     {
         // Only a server awaiting its build throws. A suspended server passes this check.
         if (server.IsAwaitingBuild)
